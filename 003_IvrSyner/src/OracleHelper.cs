@@ -5,6 +5,7 @@ using LTP.DBUtility;
 using System.Data;
 using LogHelpler;
 using System.Reflection;
+using System.Globalization;
 
 namespace IvrSyner
 {
@@ -52,6 +53,7 @@ namespace IvrSyner
                 // is rebuilt in GetExeStr, GetCreateTabStr and GetInsertStr2 and must stay
                 // identical.
                 string slaveTempName =tab.TabName+ "tpjz";
+                bool failed = false;
                 try
                 {
                     //从主服务器取一下列结构
@@ -69,15 +71,23 @@ namespace IvrSyner
                 }
                 catch
                 {
+                    failed = true;
                     throw;
                 }
                 finally
                 {
                     string dropSql = " drop table " + slaveTempName;
                     log.LogDebug("开始删除临时表:" + dropSql);
-                    // Runs on success and failure alike; if create table itself failed, this drop
-                    // can throw and replace the original exception.
-                    LTP.DBUtility.OracleHelper.ExecuteNonQuery(slaveConStr, dropSql);
+                    // Runs on success and failure alike; after a failure, such as a create table
+                    // that failed, a drop error is passed over so the original exception stands.
+                    try
+                    {
+                        LTP.DBUtility.OracleHelper.ExecuteNonQuery(slaveConStr, dropSql);
+                    }
+                    catch
+                    {
+                        if (!failed) throw;
+                    }
                 }
 
             }
@@ -228,9 +238,11 @@ namespace IvrSyner
                 string columnName = row["column_name"].ToString();
                 string type = row["data_type"].ToString();
                 int len=Convert .ToInt32(row["data_length"].ToString());
-                // Every column gets type(data_length); e.g. VARCHAR2 with length 20 gives
-                // VARCHAR2(20), but NUMBER becomes NUMBER(22), with precision and scale dropped.
-                sb.AppendFormat(" {0} {1}({2}),", columnName, type, len);
+                // Character and RAW types get type(data_length), e.g. VARCHAR2(20); NUMBER gets its
+                // precision and scale, e.g. NUMBER(10,2), and other types such as DATE stay bare.
+                string size = type.Contains("CHAR") || type.Equals("RAW") ? "(" + len + ")"
+                    : type.Equals("NUMBER") && row["data_precision"] != DBNull.Value ? "(" + row["data_precision"] + "," + row["data_scale"] + ")" : "";
+                sb.AppendFormat(" {0} {1}{2},", columnName, type, size);
             }
             string str = sb.ToString();
             str = str.TrimEnd(new char[] { ',' });
@@ -246,9 +258,9 @@ namespace IvrSyner
             foreach (DataRow drow in columnDs.Tables[0].Rows)
             {
                 string columnName = drow["column_name"].ToString();
-                // Values are formatted with ToString under the current culture; dates and decimals
-                // arrive as text in that format.
-                string val = row[columnName].ToString();
+                // Values are formatted under the invariant culture, dates as yyyy-MM-dd HH:mm:ss.
+                object cell = row[columnName];
+                string val = cell is DateTime ? ((DateTime)cell).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : Convert.ToString(cell, CultureInfo.InvariantCulture);
                 string type = drow["data_type"].ToString();
                 val = GetString(val, type);
                 sb.AppendFormat(" {0} ,", val);
@@ -271,7 +283,9 @@ namespace IvrSyner
                 return val;
             if (type.Equals("LONG"))
                 return val;
-            // Types other than NUMBER, FLOAT and LONG are quoted, with embedded quotes doubled;
+            if (type.Equals("DATE"))
+                return string.Format("to_date('{0}','yyyy-mm-dd hh24:mi:ss')", val);
+            // Types other than NUMBER, FLOAT, LONG and DATE are quoted, with embedded quotes doubled;
             // e.g. O'Neil becomes 'O''Neil'.
             return string.Format("'{0}'", val.Replace("'", "''"));
         }

@@ -5,6 +5,7 @@ using System.Text;
 using LTP.DBUtility;
 using System.Data;
 using System.Reflection;
+using System.Globalization;
 using LogHelpler;
 
 namespace OraSyner
@@ -74,6 +75,7 @@ namespace OraSyner
                 // The temp table name is the target name plus a fixed suffix, so a table of that
                 // name must not already exist on the slave.
                 string newtab = item.TabName + "tpjz";
+                bool failed = false;
                 try
                 {
                     //获取要同步的表的结构构建DataSet
@@ -91,6 +93,7 @@ namespace OraSyner
                 {
                     // The rethrow ends the whole loop, so tables after a failing one are not
                     // synced.
+                    failed = true;
                     throw;
                 }
                 finally
@@ -98,9 +101,16 @@ namespace OraSyner
                     //删除临时表
                     string droptab = " drop table " + newtab;
                     log.LogDebug("开始删除临时表:" + droptab);
-                    // This runs even when creation failed; a drop error then replaces the original
-                    // exception.
-                    LTP.DBUtility.OracleHelper.ExecuteNonQuery(conStr, droptab);
+                    // This runs even when creation failed; after a failure a drop error is passed
+                    // over so the original exception stands.
+                    try
+                    {
+                        LTP.DBUtility.OracleHelper.ExecuteNonQuery(conStr, droptab);
+                    }
+                    catch
+                    {
+                        if (!failed) throw;
+                    }
                 }
             }
             log.Log("--------------------------------结束---------------------\r\n");
@@ -276,10 +286,12 @@ namespace OraSyner
             {
                 string colName = row["column_name"].ToString();
                 string typeName = row["data_type"].ToString();
-                // data_length is the byte size, so NUMBER becomes NUMBER(22) and DATE becomes
-                // DATE(7); types that reject a length make this DDL fail.
+                // data_length is the byte size, so only character and RAW types take it; NUMBER
+                // takes its precision and scale, e.g. NUMBER(10,2), and types such as DATE none.
                 int length = Convert.ToInt32(row["data_length"].ToString());
-                sb.AppendFormat(" {0} {1}({2}),", colName, typeName, length);
+                string size = typeName.Contains("CHAR") || typeName.Equals("RAW") ? "(" + length + ")"
+                    : typeName.Equals("NUMBER") && row["data_precision"] != DBNull.Value ? "(" + row["data_precision"] + "," + row["data_scale"] + ")" : "";
+                sb.AppendFormat(" {0} {1}{2},", colName, typeName, size);
             }
             // Only the final comma is trimmed; each column line ends with a comma when built.
             string sqlStr = sb.ToString().TrimEnd(',');
@@ -299,9 +311,10 @@ namespace OraSyner
             foreach (DataRow col in columnDs.Tables[0].Rows)
             {
                 string name = col["column_name"].ToString();
-                // Values go through ToString, so DBNull becomes an empty string and dates follow
-                // the current culture's format.
-                string value = row[name].ToString();
+                // Values are formatted under the invariant culture, so DBNull becomes an empty
+                // string and dates are written as yyyy-MM-dd HH:mm:ss.
+                object cell = row[name];
+                string value = cell is DateTime ? ((DateTime)cell).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : Convert.ToString(cell, CultureInfo.InvariantCulture);
                 string colType = col["data_type"].ToString();
                 value = GetString(value,colType);
                 sb.AppendFormat(" {0} ,", value);
@@ -318,8 +331,8 @@ namespace OraSyner
         /// <returns></returns>
         private string GetString(string val, string type)
         {
-            // Only these three type names are emitted bare; every other type becomes a quoted
-            // string literal.
+            // Only these three type names are emitted bare; DATE goes through to_date and every
+            // other type becomes a quoted string literal.
             bool isNumeric = type.Equals("NUMBER") || type.Equals("FLOAT") || type.Equals("LONG");
             // An empty numeric value is written as SQL null, since a bare empty value would break
             // the INSERT syntax.
@@ -338,6 +351,10 @@ namespace OraSyner
             else if (type.Equals("LONG"))
             {
                 return val;
+            }
+            else if (type.Equals("DATE"))
+            {
+                return string.Format("to_date('{0}','yyyy-mm-dd hh24:mi:ss')", val);
             }
             else
                 return string.Format("'{0}'", val == null ? null : val.Replace("'", "''"));

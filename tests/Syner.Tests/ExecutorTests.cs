@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using IExecutantLib;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -53,6 +55,32 @@ namespace Syner.Tests
             Assert.Equal(new[] { "1|it's new|NULL", "2|master only|7", "3|slave only|9" },
                 Rows(slave, "select * from ORA_ITEM order by ID"));
             Assert.Equal(new[] { "0" }, Rows(slave, "select count(*) from sqlite_master where name like '%tpjz'"));
+        }
+
+        [Theory]
+        [InlineData(typeof(IvrSyner.Executor))]
+        [InlineData(typeof(OraSyner.Executor))]
+        public void DatesAndDecimalsKeepTheirValuesUnderACommaCulture(Type executor)
+        {
+            string master = Database("dates_master.db"), slave = Database("dates_slave.db");
+            foreach (string db in new[] { master, slave })
+            {
+                Run(db, "create table PAY (ID NUMBER(10), PAID DATE, AMOUNT NUMBER(10,2))");
+            }
+            Run(master, "insert into PAY values (@p0, @p1, @p2)", 1, "2026-12-14 10:30:00", 12.5);
+            WriteCfg(executor.Namespace + ".cfg", master, slave, "<table name=\"PAY\"><key>ID</key></table>");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ((IExecutor)Activator.CreateInstance(executor)).Execute();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal(new[] { "1|2026-12-14 10:30:00|12.5" }, Rows(slave, "select ID, cast(PAID as text), cast(AMOUNT as text) from PAY"));
         }
 
         [Theory]
