@@ -133,7 +133,7 @@ namespace LTP.DBUtility
             {
                 return null;
             }
-            string format = ((string)args[1]).ToLowerInvariant().Replace("mm", "MM").Replace("hh24", "HH").Replace("mi", "mm");
+            string format = ((string)args[1]).Replace("mm", "MM").Replace("hh24", "HH").Replace("mi", "mm");
             return DateTime.ParseExact(text, format, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
     }
