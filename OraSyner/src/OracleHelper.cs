@@ -66,7 +66,6 @@ namespace OraSyner
         public void Syn()
         {
             string conStr = cfg.GetSlaveConnectionStr();
-            List<CommandInfo> cms = new List<CommandInfo>();
             List<SynTables> synTabs = cfg.GetSynTables();
             log.Log("\r\n----------------------------开始-------------------------");
             foreach (var item in synTabs)

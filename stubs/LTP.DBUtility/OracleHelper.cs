@@ -137,8 +137,4 @@ namespace LTP.DBUtility
             return DateTime.ParseExact(text, format, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
     }
-
-    public class CommandInfo
-    {
-    }
 }
