@@ -4,7 +4,7 @@ using System.Xml;
 namespace IvrSyner
 {
     /// <summary>
-    /// Reads IvrSyner.cs config once per instance; the file is loaded in the constructor, so a
+    /// Reads IvrSyner.cfg once per instance; the file is loaded in the constructor, so a
     /// missing or malformed file throws when the object is created.
     /// </summary>
     public class ConfigHelper
@@ -46,7 +46,7 @@ namespace IvrSyner
             {
                 throw new Exception("没有从服务器节点配置:" + selectNode);
             }
-            return node.InnerText.TrimEnd(); ;
+            return node.InnerText.TrimEnd();
         }
         public List<SynTables> GetSynTables()
         {

@@ -143,7 +143,6 @@ namespace IvrSyner
             
             //开始更新从服务器表，一次性更新
             //拼成update set
-            string tableToSrc = slaveTempName;
             string onStr = GetWhereStr(tab, columnDs);
             // With no non-key columns the result is "update set where ...", which is not valid
             // SQL.
@@ -158,7 +157,7 @@ namespace IvrSyner
                 {3}
                 WHEN NOT MATCHED THEN
                 {4}
-              ",tab.TabName,tableToSrc,onStr,updateSet,insertStr);
+              ",tab.TabName,slaveTempName,onStr,updateSet,insertStr);
             sqlList.Add(sb.ToString());
 
 

@@ -171,8 +171,6 @@ namespace OraSyner
                 string s = GetInsertStr2(tab, row, columnDs);
                 exeList.Add(s);
             }
-            //本地数据表名
-            string tabName = newTab;
             //条件
             string onString = GetWhereStr(tab, columnDs);
             //更新string
@@ -189,7 +187,7 @@ namespace OraSyner
                 {3}
                 WHEN NOT MATCHED THEN
                 {4}
-              ", tab.TabName, tabName, onString, updateString, insertStr);
+              ", tab.TabName, newTab, onString, updateString, insertStr);
             // The MERGE goes last so it sees every row inserted into the temp table before it.
             exeList.Add(sb.ToString());
 
